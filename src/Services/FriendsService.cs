@@ -4,6 +4,47 @@ using Newtonsoft.Json.Linq;
 
 namespace Talrarix.Launcher.Services;
 
+public sealed class Friend
+{
+    public string Name { get; init; } = "";
+    public string Tag { get; init; } = "";
+    public string AvatarId { get; init; } = "";
+    public string FrameId { get; init; } = "";
+    public int Level { get; init; }
+    public Presence Presence { get; init; }
+    /// <summary>Unix seconds.</summary>
+    public long LastSeen { get; init; }
+    public string GameId { get; init; } = "";
+}
+
+public sealed class FriendsResult
+{
+    public bool Ok { get; init; }
+    public string Code { get; init; } = "";
+    public List<Friend> Friends { get; init; } = new();
+    public int Total { get; init; }
+    public int Incoming { get; init; }
+}
+
+/// <summary>A pending invite: kind "group" or "room".</summary>
+public sealed class PartyInvite
+{
+    public string Id { get; init; } = "";
+    public string Kind { get; init; } = "";
+    public string From { get; init; } = "";
+    public string Code { get; init; } = "";
+    public int Count { get; init; }
+    /// <summary>Seconds.</summary>
+    public int ExpiresIn { get; init; }
+}
+
+public sealed class PartySnapshotResult
+{
+    public bool Ok { get; init; }
+    public string Code { get; init; } = "";
+    public List<PartyInvite> Invites { get; init; } = new();
+}
+
 public sealed class FriendsService(BackendClient backend)
 {
     /// <summary>

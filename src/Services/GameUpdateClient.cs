@@ -5,4 +5,4 @@ namespace Talrarix.Launcher.Services;
 /// </summary>
 public enum InstallKind { None, Library, Adopted }
 public enum GameOperation { None, Install, Update, Repair, Verify }
-public enum GamePhase { Idle, Checking, Downloading, Assembling, Verifying, Finalizing, Launching, Failed }
+public enum GamePhase { Idle, Checking, Preparing, Downloading, Assembling, Verifying, Finalizing, Launching, Failed }
