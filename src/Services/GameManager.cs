@@ -695,7 +695,7 @@ public sealed class GameManager
           // The bundle's own executable is started directly when present. Otherwise `open -n`
           // starts a new instance, and the arguments follow --args only when there are any.
           var macDir = Path.Combine(InstallPath, "Contents", "MacOS");
-          var macExe = Path.Combine(InstallPath, "Contents", "MacOS", game.Name);
+          var macExe = Path.Combine(InstallPath, "Contents", "MacOS", ExecutableName);
           if (File.Exists(macExe))
           {
             var psi = new ProcessStartInfo(macExe)
