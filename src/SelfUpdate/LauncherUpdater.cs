@@ -208,8 +208,9 @@ public sealed class LauncherUpdater
 
 	public async Task CheckNowAsync(CancellationToken cancel = default(CancellationToken))
 	{
-		// The lock covers only the state test; Checking is set outside it, so two concurrent
-		// callers can both pass this point.
+		// The state test and the claim of Checking happen under one lock, so of two concurrent
+		// callers only one goes on. Changed is raised outside the lock.
+		SelfUpdateState Previous;
 		lock (sync)
 		{
 			switch (State)
@@ -228,21 +229,22 @@ public sealed class LauncherUpdater
 				//  only churn the state machine back and forth.
 				return;
 			}
-		}
 
-		//  While the game is busy the moment of looking is put off a couple of
-		//  minutes, so the first seconds of a game start are not spent on a
-		//  manifest fetch.
-		if (o.GameBusy())
-		{
-			NextCheckUtc = o.Now() + o.BusyRetryDelay;
-			return;
-		}
+			//  While the game is busy the moment of looking is put off a couple of
+			//  minutes, so the first seconds of a game start are not spent on a
+			//  manifest fetch.
+			if (o.GameBusy())
+			{
+				NextCheckUtc = o.Now() + o.BusyRetryDelay;
+				return;
+			}
 
-		// Previous is restored on cancellation, so a check started from Ready or UpdateAvailable
-		// returns there instead of Idle.
-		SelfUpdateState Previous = State;
-		Set(SelfUpdateState.Checking);
+			// Previous is restored on cancellation, so a check started from Ready or UpdateAvailable
+			// returns there instead of Idle.
+			Previous = State;
+			State = SelfUpdateState.Checking;
+		}
+		Changed?.Invoke();
 		try
 		{
 			engine = NewEngine();

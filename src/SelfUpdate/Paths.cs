@@ -158,7 +158,7 @@ public sealed class ApplyPlan
 	/// <summary>
 	/// Only the Windows script uses this name; the default applies unless it is overridden.
 	/// </summary>
-	public string ExecutableName { get; init; } = "ValreTor.exe";
+	public string ExecutableName { get; init; } = LauncherInstall.ExecutableWindows;
 
 	public string[] LaunchArgs { get; init; } = [];
 
