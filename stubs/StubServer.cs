@@ -1,11 +1,12 @@
 // Stand-in for the launcher's outside servers, on one loopback HTTP server: the download feed
-// (a CDN serving a feed folder that FeedPublisher wrote).
+// (a CDN serving a feed folder that FeedPublisher wrote), and with a data file the account backend
+// and the status page (BackendStub).
 namespace Talrarix.Launcher.Stubs;
 
 public static class StubServer
 {
     /// <summary>Builds the server; start it with StartAsync or Run. Urls as for --urls, e.g. http://127.0.0.1:0.</summary>
-    public static WebApplication Create(string feedFolder, string urls)
+    public static WebApplication Create(string feedFolder, string urls, string? backendData = null)
     {
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls(urls);
@@ -24,6 +25,7 @@ public static class StubServer
                     : Results.NotFound();
             });
         }
+        if (backendData != null) BackendStub.Map(app, backendData);
         return app;
     }
 

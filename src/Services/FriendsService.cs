@@ -172,7 +172,7 @@ public sealed class FriendsService(BackendClient backend)
             return new FriendsResult { Code = "network" };
         // A missing "ok" counts as success here, unlike ParseParty where a missing "ok" means
         // failure; only an explicit false returns early, with "unavailable" when no code is given.
-        if (!(bool?)root["ok"] ?? true)
+        if (!((bool?)root["ok"] ?? true))
             return new FriendsResult { Code = (string?)root["code"] ?? "unavailable" };
         List<Friend> friends = [];
         if (root["friends"] is JArray arr)

@@ -3,7 +3,7 @@ using Talrarix.Launcher.Stubs;
 
 namespace Talrarix.Launcher.Tests;
 
-/// <summary>A feed folder published at test time and served by the stand-in on loopback.</summary>
+/// <summary>The stand-in started on loopback: a feed folder published at test time, and the backend when given its data.</summary>
 sealed class FeedServer : IAsyncDisposable
 {
     public readonly string Folder = TestData.NewFolder("feed");
@@ -14,10 +14,11 @@ sealed class FeedServer : IAsyncDisposable
     /// <summary>The feed's key, as GameManager's publicKeyModulusBase64 takes it.</summary>
     public string Modulus { get; private set; } = "";
 
-    public static async Task<FeedServer> StartAsync()
+    /// <param name="backendData">A backend.json for the account backend and status page; null serves the feed alone.</param>
+    public static async Task<FeedServer> StartAsync(string? backendData = null)
     {
         var feed = new FeedServer();
-        feed.app = StubServer.Create(feed.Folder, "http://127.0.0.1:0");
+        feed.app = StubServer.Create(feed.Folder, "http://127.0.0.1:0", backendData);
         await feed.app.StartAsync();
         feed.Url = StubServer.Address(feed.app) + "/";
         using var key = FeedPublisher.SigningKey(feed.Folder);
