@@ -27,9 +27,6 @@ public sealed class AuthService
         this.http = http;
     }
 
-    /// <summary>Raised when the session starts or ends.</summary>
-    public event Action? Changed;
-
     public SessionTokens? Session => session;
 
     public bool IsSignedIn => session != null;
@@ -54,7 +51,6 @@ public sealed class AuthService
     {
         session = null;
         store.Clear();
-        Changed?.Invoke();
     }
 
     /// <summary>
@@ -109,8 +105,7 @@ public sealed class AuthService
                 // A refused refresh ends the session for good: the saved token is of no more use.
                 session = null;
                 store.Clear();
-                Changed?.Invoke();
-                return AuthResult.Fail(AuthError.SessionExpired, code);
+                        return AuthResult.Fail(AuthError.SessionExpired, code);
             }
             if (code == "email_not_confirmed" || message.Contains("not confirmed", StringComparison.OrdinalIgnoreCase))
                 return AuthResult.Fail(AuthError.EmailNotConfirmed, code);
@@ -129,7 +124,6 @@ public sealed class AuthService
                 : DateTimeOffset.UtcNow.AddSeconds((long?)doc["expires_in"] ?? 3600)
         };
         store.Save(refresh);
-        Changed?.Invoke();
         return AuthResult.Success;
     }
 }
