@@ -502,6 +502,7 @@ public sealed class GameManager
             Failure = Classify(ex);
             Phase = GamePhase.Failed;
             Publish();
+            engine = null;
             Changed?.Invoke();
         }
     }
@@ -546,6 +547,7 @@ public sealed class GameManager
         StopSampler();
         Failure = Classify(ex);
         Phase = GamePhase.Failed;
+        engine = null;
         Changed?.Invoke();
         return null;
       }
@@ -884,8 +886,8 @@ public sealed class GameManager
         var lastTime = Stopwatch.GetTimestamp();
         double speed = 0;
         // The loop ends on its own once the engine field no longer points at the engine it started
-        // with. Finish clears the field, so StopSampler has nothing to do. A new operation also
-        // ends the previous sampler, because it installs a new engine.
+        // with. Finish and the failure handlers clear the field, so StopSampler has nothing to do. A
+        // new operation also ends the previous sampler, because it installs a new engine.
         while (!token.IsCancellationRequested && ReferenceEquals(engine, snapshot))
         {
           try { await Task.Delay(250, token); } catch (OperationCanceledException) { break; }

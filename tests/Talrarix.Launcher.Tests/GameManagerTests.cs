@@ -287,6 +287,12 @@ public class GameManagerTests
         Assert.Null(untrusting.Failure);
         Assert.Equal(GamePhase.Idle, untrusting.Phase);
         Assert.Equal(GameOperation.None, untrusting.Operation);
+        // The progress sampler (250 ms) has stopped with the failure: the panel stays Idle and quiet.
+        var changes = 0;
+        untrusting.Changed += () => Interlocked.Increment(ref changes);
+        await Task.Delay(600);
+        Assert.Equal(GamePhase.Idle, untrusting.Phase);
+        Assert.Equal(0, changes);
 
         // The built-in key is not the feed's: nothing gets past the signature check.
         var builtIn = new GameManager(g.Entry, g.Settings, g.Feed.Url);
