@@ -172,7 +172,7 @@ public sealed class ServerStatusService
                     return ParseStatusResponse(body, (int)sw.ElapsedMilliseconds);
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { throw; }
         catch { /* fall through to probe */ }
 
         // Both probes start before either is awaited, so they run concurrently.

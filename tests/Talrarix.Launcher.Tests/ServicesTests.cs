@@ -197,6 +197,20 @@ public class ServicesTests
         Assert.False(feedOnly.BackendOk);
         Assert.Equal(ServerHealth.Degraded, (await new ServerStatusService(Config(up), up.Url + "nofeed/", noApi).CheckAsync()).Health);
         Assert.Equal(ServerHealth.Offline, (await new ServerStatusService(down, up.Url + "nofeed/", noApi).CheckAsync()).Health);
+
+        // A status API that never answers times out (8 s) and falls through to the probes.
+        var stalled = new BackendConfig { SupabaseUrl = up.Url.TrimEnd('/'), PublishableKey = "local-publishable-key", Handler = new Stalling("/api/stalled") };
+        Assert.Equal(ServerHealth.Online, (await new ServerStatusService(stalled, up.Url, up.Url + "api/stalled").CheckAsync()).Health);
+    }
+
+    /// <summary>Passes requests on to the network, except that one path never gets an answer.</summary>
+    sealed class Stalling(string path) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            if (request.RequestUri!.AbsolutePath == path) await Task.Delay(Timeout.Infinite, cancel);
+            return await base.SendAsync(request, cancel);
+        }
     }
 
     /// <summary>Answers every request with one status and body, for the codes the stand-in never gives.</summary>
