@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Talrarix.Launcher.Services;
@@ -37,10 +38,10 @@ public sealed class NewsItem
         if (Titles.TryGetValue(l, out string? t) && !string.IsNullOrWhiteSpace(t))
             return t;
         if (l == "fr")
-            return string.IsNullOrEmpty(TitleFr) ? TitleEn : TitleFr;
+            return string.IsNullOrWhiteSpace(TitleFr) ? TitleEn : TitleFr;
         if (Titles.TryGetValue("en", out t) && !string.IsNullOrWhiteSpace(t))
             return t;
-        return string.IsNullOrEmpty(TitleEn) ? TitleFr : TitleEn;
+        return string.IsNullOrWhiteSpace(TitleEn) ? TitleFr : TitleEn;
     }
 
     /// <summary>
@@ -53,10 +54,10 @@ public sealed class NewsItem
         if (Bodies.TryGetValue(l, out string? b) && !string.IsNullOrWhiteSpace(b))
             return b;
         if (l == "fr")
-            return string.IsNullOrEmpty(BodyFr) ? BodyEn : BodyFr;
+            return string.IsNullOrWhiteSpace(BodyFr) ? BodyEn : BodyFr;
         if (Bodies.TryGetValue("en", out b) && !string.IsNullOrWhiteSpace(b))
             return b;
-        return string.IsNullOrEmpty(BodyEn) ? BodyFr : BodyEn;
+        return string.IsNullOrWhiteSpace(BodyEn) ? BodyFr : BodyEn;
     }
 
     /// <summary>Maps catalog language codes (incl. pt-PT → pt) to bundled JSON keys.</summary>
@@ -135,7 +136,8 @@ public sealed class NewsService
         {
             try
             {
-                JToken t = JToken.Parse(raw);
+                // Dates stay strings, so ParseItems reads the offset the file gives.
+                JToken t = JsonConvert.DeserializeObject<JToken>(raw, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })!;
                 // File shape: { "items": [...] }; accept a bare array too.
                 items = ParseItems((t as JObject)?["items"] as JArray ?? t as JArray);
             }

@@ -78,25 +78,42 @@ public class ServicesTests
     [Fact]
     public async Task News_comes_live_newest_first_and_from_the_bundle_when_the_backend_is_down()
     {
-        await using var server = await Backend();
-        var bundle = """{ "items": [ { "id": "b-1", "published_at": "2026-01-01", "title_en": "Bundled" } ] }""";
-        var news = new NewsService(new BackendClient(Config(server), new AesFileTokenStore(TestData.NewFolder("session"))), () => bundle);
-        var live = await news.LoadAsync(3);
-        Assert.True(live.Live);
-        Assert.Equal("bp_news_v1", live.Source);
-        Assert.Equal(["n-2", "n-1", "n-3"], live.Items.Select(i => i.Id));
-        Assert.Equal("Winter-Event", live.Items[0].Title("de-AT"));
-        Assert.Equal("Winter event", live.Items[0].Title("it"));
-        Assert.Equal("Événement d'hiver", live.Items[0].Title("fr"));
-        Assert.Equal("Patch 2.4", live.Items[2].Title("en"));
-        Assert.Equal("Corrections.", live.Items[2].Body("pt-BR"));
-        Assert.Equal(2, (await news.LoadAsync(2)).Items.Count);
+        // Off UTC, a date with an offset must keep its instant (and its place in the order).
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            await using var server = await Backend(d => ((JArray)d["news"]!).Add(JObject.Parse(
+                """{ "id": "n-4", "published_at": "2026-10-15T02:00:00+00:00", "title_en": "Server move", "title_fr": "  " }""")));
+            var bundle = """{ "items": [ { "id": "b-1", "published_at": "2026-01-01T09:00:00+09:00", "title_en": "Bundled" } ] }""";
+            var news = new NewsService(new BackendClient(Config(server), new AesFileTokenStore(TestData.NewFolder("session"))), () => bundle);
+            var live = await news.LoadAsync(4);
+            Assert.True(live.Live);
+            Assert.Equal("bp_news_v1", live.Source);
+            Assert.Equal(["n-2", "n-1", "n-3", "n-4"], live.Items.Select(i => i.Id));
+            Assert.Equal(new DateTimeOffset(2026, 10, 15, 2, 0, 0, TimeSpan.Zero), live.Items[3].PublishedAt);
+            Assert.Equal("Winter-Event", live.Items[0].Title("de-AT"));
+            Assert.Equal("Winter event", live.Items[0].Title("it"));
+            Assert.Equal("Événement d'hiver", live.Items[0].Title("fr"));
+            Assert.Equal("Patch 2.4", live.Items[2].Title("en"));
+            Assert.Equal("Corrections.", live.Items[2].Body("pt-BR"));
+            Assert.Equal("Server move", live.Items[3].Title("fr"));
+            Assert.Equal(2, (await news.LoadAsync(2)).Items.Count);
 
-        await server.DisposeAsync();
-        var offline = await news.LoadAsync();
-        Assert.False(offline.Live);
-        Assert.Equal("bundled:network", offline.Source);
-        Assert.Equal("Bundled", Assert.Single(offline.Items).Title("fr"));
+            await server.DisposeAsync();
+            var offline = await news.LoadAsync();
+            Assert.False(offline.Live);
+            Assert.Equal("bundled:network", offline.Source);
+            var bundled = Assert.Single(offline.Items);
+            Assert.Equal("Bundled", bundled.Title("fr"));
+            Assert.Equal(new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero), bundled.PublishedAt);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]
