@@ -91,7 +91,7 @@ public sealed class BackendStub
             return (function, action) switch
             {
                 ("bp_friends_v1", "list") => Json(200, new JObject { ["ok"] = true, ["friends"] = account["friends"] ?? new JArray(), ["counts"] = account["counts"] }),
-                ("bp_launcher_party_v1", "state") => Party(account, true),
+                ("bp_launcher_party_v1", "state") => Party(account),
                 ("bp_launcher_party_v1", "group_accept" or "room_prepare" or "decline") => Answer(account, action, (string?)args["p_command"]?["id"] ?? ""),
                 ("bp_launcher_party_v1", "bye") => Json(200, new JObject { ["ok"] = true }),
                 ("bp_shop_client_v1", "snapshot") => Json(200, new JObject { ["ok"] = true, ["state"] = account["shop"] ?? new JObject() }),
@@ -109,11 +109,11 @@ public sealed class BackendStub
         if (invite == null || (action == "group_accept" && kind != "group") || (action == "room_prepare" && kind != "room"))
             return Json(200, new JObject { ["ok"] = false, ["code"] = "invite_not_found" });
         invite.Remove();
-        return Party(account, true);
+        return Party(account);
     }
 
-    static IResult Party(JObject account, bool ok) =>
-        Json(200, new JObject { ["ok"] = ok, ["state"] = new JObject { ["invites"] = account["invites"] ?? new JArray() } });
+    static IResult Party(JObject account) =>
+        Json(200, new JObject { ["ok"] = true, ["state"] = new JObject { ["invites"] = account["invites"] ?? new JArray() } });
 
     static IResult AuthError(string code, string message) =>
         Json(400, new JObject { ["code"] = 400, ["error_code"] = code, ["msg"] = message });

@@ -105,7 +105,7 @@ public sealed class AuthService
                 // A refused refresh ends the session for good: the saved token is of no more use.
                 session = null;
                 store.Clear();
-                        return AuthResult.Fail(AuthError.SessionExpired, code);
+                return AuthResult.Fail(AuthError.SessionExpired, code);
             }
             if (code == "email_not_confirmed" || message.Contains("not confirmed", StringComparison.OrdinalIgnoreCase))
                 return AuthResult.Fail(AuthError.EmailNotConfirmed, code);

@@ -137,7 +137,7 @@ public sealed class NewsService
             try
             {
                 // Dates stay strings, so ParseItems reads the offset the file gives.
-                JToken t = JsonConvert.DeserializeObject<JToken>(raw, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })!;
+                JToken t = JsonConvert.DeserializeObject<JToken>(raw, BackendClient.DatesAsStrings)!;
                 // File shape: { "items": [...] }; accept a bare array too.
                 items = ParseItems((t as JObject)?["items"] as JArray ?? t as JArray);
             }
