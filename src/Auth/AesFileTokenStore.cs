@@ -12,9 +12,12 @@ public sealed class AesFileTokenStore : MarkerTokenStore
 
     private string FilePath => Path.Combine(Folder, "session.dat");
 
+    private string SecretPath => Path.Combine(Folder, "session.key");
+
     /// <summary>
-    /// The key is derived from machine name, user name and profile path, so a file copied to
-    /// another machine or user fails the MAC check and is cleared.
+    /// The seed from machine name, user name and profile path. It salts the keys, so a file copied
+    /// to another machine or user fails the MAC check and is cleared; alone it reads only a session
+    /// saved before the secret existed.
     /// </summary>
     private static byte[] Key()
     {
@@ -23,23 +26,40 @@ public sealed class AesFileTokenStore : MarkerTokenStore
         return SHA256.HashData(Encoding.UTF8.GetBytes(seed));
     }
 
+    /// <summary>
+    /// Separate AES and HMAC keys from a random 32-byte secret kept owner-only beside the session,
+    /// made on first use.
+    /// </summary>
+    private (byte[] Aes, byte[] Mac) Keys()
+    {
+        if (!File.Exists(SecretPath))
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllBytes(SecretPath, RandomNumberGenerator.GetBytes(32));
+            Restrict(SecretPath);
+        }
+        var secret = File.ReadAllBytes(SecretPath);
+        return (HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, Key(), "aes"u8.ToArray()),
+                HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, Key(), "mac"u8.ToArray()));
+    }
+
     public override void Save(string refreshToken)
     {
         if (string.IsNullOrEmpty(refreshToken)) return;
         try
         {
             Directory.CreateDirectory(Folder);
-            var key = Key();
+            var key = Keys();
             var plain = Encoding.UTF8.GetBytes(refreshToken);
             using var aes = Aes.Create();
-            aes.Key = key;
+            aes.Key = key.Aes;
             aes.GenerateIV();
             var iv = aes.IV;
             var enc = aes.EncryptCbc(plain, iv, PaddingMode.PKCS7);
             // Stored layout is 16-byte IV, then ciphertext, then a 32-byte HMAC over IV and
             // ciphertext.
             var ivEnc = iv.Concat(enc).ToArray();
-            var mac = HMACSHA256.HashData(key, ivEnc);
+            var mac = HMACSHA256.HashData(key.Mac, ivEnc);
             File.WriteAllBytes(FilePath, ivEnc.Concat(mac).ToArray());
             Restrict(FilePath);
             WriteMarker();
@@ -56,22 +76,27 @@ public sealed class AesFileTokenStore : MarkerTokenStore
         {
             if (!File.Exists(FilePath)) return null;
             var blob = File.ReadAllBytes(FilePath);
-            var key = Key();
+            var key = Keys();
             // The minimum length is 16 bytes of IV, one 16-byte cipher block and the 32-byte MAC.
             if (blob.Length < 64) return null;
             var ivEnc = blob[..^32];
             var mac = blob[^32..];
+            // A session saved under the seed alone is read once and saved again under the secret.
+            var legacy = !CryptographicOperations.FixedTimeEquals(mac, HMACSHA256.HashData(key.Mac, ivEnc));
+            if (legacy) key = (Key(), Key());
             // The MAC is verified in fixed time before decrypting, and a mismatch deletes the
             // file.
-            if (!CryptographicOperations.FixedTimeEquals(mac, HMACSHA256.HashData(key, ivEnc)))
+            if (!CryptographicOperations.FixedTimeEquals(mac, HMACSHA256.HashData(key.Mac, ivEnc)))
             {
                 Clear();
                 return null;
             }
 
             using var aes = Aes.Create();
-            aes.Key = key;
-            return Encoding.UTF8.GetString(aes.DecryptCbc(ivEnc[16..], ivEnc[..16], PaddingMode.PKCS7));
+            aes.Key = key.Aes;
+            var token = Encoding.UTF8.GetString(aes.DecryptCbc(ivEnc[16..], ivEnc[..16], PaddingMode.PKCS7));
+            if (legacy) Save(token);
+            return token;
         }
         catch
         {

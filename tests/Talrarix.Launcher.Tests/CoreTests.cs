@@ -88,6 +88,13 @@ public class CoreTests
         Assert.Null(store.Load());
         Assert.False(store.Has());
         Assert.False(File.Exists(file));
+
+        // The key comes from each store's own secret, not from the machine and user names alone.
+        store.Save("refresh-token-3");
+        var other = TestData.NewFolder("tokens");
+        new AesFileTokenStore(other).Save("refresh-token-4");
+        File.Copy(file, Path.Combine(other, "session.dat"), true);
+        Assert.Null(new AesFileTokenStore(other).Load());
     }
 
     [Fact]
