@@ -5,8 +5,8 @@ namespace Talrarix.Launcher.SelfUpdate;
 /// <summary>
 /// The helper scripts, generated rather than committed: a file in the .app would itself be
 /// verified and replaced by the next update. The <see cref="ApplyPlan"/> values are spliced in as
-/// literals, single-quoted for the shell and with percent signs doubled for cmd; the Windows body
-/// gets CRLF line endings.
+/// literals, single-quoted for the shell and with percent signs doubled for cmd, where launch
+/// arguments are also double-quoted; the Windows body gets CRLF line endings.
 /// </summary>
 public static class SelfUpdateScripts
 {
@@ -99,7 +99,7 @@ exit 1
 
     public static string Windows(ApplyPlan p)
     {
-        string args = string.Join(' ', p.LaunchArgs);
+        string args = string.Join(' ', p.LaunchArgs.Select(a => "\"" + Cmd(a) + "\""));
         string launch = ("start \"\" \"%APP%\\" + p.ExecutableName + "\" " + args).TrimEnd();
         var s = new System.Text.StringBuilder();
         s.Append($$"""
@@ -181,7 +181,7 @@ set /a n=0
 if exist "%APP%" rd /s /q "%APP%" 2>nul
 if exist "%APP%" ( set /a n+=1 & if !n! LSS 15 ( ping -n 2 127.0.0.1 >nul & goto dropnew ) )
 move "%OLD%" "%APP%" >nul 2>>"%LOG%"
-if errorlevel 1 ( call :log ROLLBACK FAILED: the previous launcher is in %OLD% ) else ( call :log previous launcher restored )
+if errorlevel 1 ( call :log ROLLBACK FAILED: the previous launcher is in "%OLD%" ) else ( call :log previous launcher restored )
 call :failed unhealthy
 if exist "%STAGING%" rd /s /q "%STAGING%" 2>nul
 del /q "%SWAP%" "%STAGED%" "%PENDING%" 2>nul
