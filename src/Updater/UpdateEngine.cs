@@ -216,6 +216,7 @@ public sealed class UpdateEngine
         }
 
         var needed = new HashSet<string>();
+        State.InstallBytes = State.ReusedBytes = 0;
         foreach (var f in target.Files)
         {
             if (f.Link != null) continue;
