@@ -432,12 +432,15 @@ public sealed class LauncherUpdater
 		});
 
 		// The engine runs on a pool thread under the linked token; the finally always stops the
-		// watcher and awaits it, so a paused engine is resumed before any exception leaves.
+		// watcher and awaits it, so a paused engine is resumed before any exception leaves, and
+		// releases both sources, so no registration stays on the caller's token.
 		try { await Task.Run(() => e.PrepareAsync(downloadCts.Token), downloadCts.Token); }
 		finally
 		{
 			done.Cancel();
 			await watcher;
+			done.Dispose();
+			downloadCts.Dispose();
 		}
 
 		string StagedPath = e.StagedInstallPath;
