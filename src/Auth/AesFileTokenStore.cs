@@ -34,13 +34,13 @@ public sealed class AesFileTokenStore : MarkerTokenStore
     {
         if (!File.Exists(SecretPath))
         {
-            Directory.CreateDirectory(Folder);
             File.WriteAllBytes(SecretPath, RandomNumberGenerator.GetBytes(32));
             Restrict(SecretPath);
         }
         var secret = File.ReadAllBytes(SecretPath);
-        return (HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, Key(), "aes"u8.ToArray()),
-                HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, Key(), "mac"u8.ToArray()));
+        var salt = Key();
+        return (HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt, "aes"u8.ToArray()),
+                HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt, "mac"u8.ToArray()));
     }
 
     public override void Save(string refreshToken)
