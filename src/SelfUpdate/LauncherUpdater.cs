@@ -97,7 +97,7 @@ public sealed class LauncherUpdater
 			Process.StandardError.ReadToEnd();
 			return Process.WaitForExit(120000) && Process.ExitCode == 0;
 		}
-		catch (Exception Ignored) { return false; }
+		catch (Exception) { return false; }
 	}
 
 	public bool RestartAllowed
@@ -279,7 +279,7 @@ public sealed class LauncherUpdater
 			{
 				// Deletion is best effort; a leftover record names an older version and no longer
 				// matches.
-				try { File.Delete(paths.Failed); } catch (Exception Ignored) { }
+				try { File.Delete(paths.Failed); } catch (Exception) { }
 			}
 
 			AvailableVersion = Target;
@@ -541,11 +541,11 @@ public sealed class LauncherUpdater
 		// The staging root is checked for non-empty first, since an empty path passed to the
 		// delete would throw and leave the rest of the cleanup to the later steps.
 		try { if (s.StagingRoot.Length > 0 && Directory.Exists(s.StagingRoot)) { Directory.Delete(s.StagingRoot, true); } }
-		catch (Exception Ignored) { }
+		catch (Exception) { }
 
-		try { File.Delete(paths.Staged); } catch (Exception Ignored) { }
+		try { File.Delete(paths.Staged); } catch (Exception) { }
 
-		try { if (s.PendingManifest.Length > 0) { File.Delete(s.PendingManifest); } } catch (Exception Ignored) { }
+		try { if (s.PendingManifest.Length > 0) { File.Delete(s.PendingManifest); } } catch (Exception) { }
 
 		// Only a Ready state is reset; discarding during Checking or Downloading leaves that state
 		// alone.
@@ -599,7 +599,7 @@ public sealed class LauncherUpdater
 			Directory.CreateDirectory(paths.Folder);
 			// An old flag for this version would make the helper count the new build as healthy
 			// before it ran.
-			try { File.Delete(Flag); } catch (Exception Ignored) { }
+			try { File.Delete(Flag); } catch (Exception) { }
 
 			//  The record is written before the helper exists: a helper killed
 			//  before moving anything leaves a staged build to retry, while a
@@ -613,7 +613,7 @@ public sealed class LauncherUpdater
 			// record is removed so the next start does not expect a health flag.
 			if (!(o.Spawn != null ? o.Spawn(o.Install.Platform, Script) : SelfUpdateScripts.Spawn(o.Install.Platform, Script)))
 			{
-				try { File.Delete(paths.Swap); } catch (Exception Ignored) { }
+				try { File.Delete(paths.Swap); } catch (Exception) { }
 				return false;
 			}
 
@@ -626,7 +626,7 @@ public sealed class LauncherUpdater
 		catch (Exception e)
 		{
 			Log.Warn("self-update: cannot start the swap: " + e.GetType().Name + " " + e.Message);
-			try { File.Delete(paths.Swap); } catch (Exception Ignored) { }
+			try { File.Delete(paths.Swap); } catch (Exception) { }
 			return false;
 		}
 	}

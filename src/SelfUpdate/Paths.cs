@@ -103,7 +103,7 @@ public sealed class SelfUpdatePaths
 			// caller treats it as absent.
 			return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(File.ReadAllText(path));
 		}
-		catch (Exception Ignored) { return null; }
+		catch (Exception) { return null; }
 	}
 
 	public static void Write(string path, object value)

@@ -333,8 +333,8 @@ public sealed class UpdateEngine
             throw;
         }
         // Cleanup failures are ignored because the new install is already in place and recorded.
-        try { if (hadOld) Directory.Delete(backup, true); } catch (Exception ex) { _ = ex; }
-        try { Directory.Delete(stagingRoot, true); } catch (Exception ex) { _ = ex; }
+        try { if (hadOld) Directory.Delete(backup, true); } catch (Exception) { }
+        try { Directory.Delete(stagingRoot, true); } catch (Exception) { }
         State.Stage = Stage.Done;
         return Task.CompletedTask;
     }
@@ -394,7 +394,7 @@ public sealed class UpdateEngine
                 if (m.Version == options.CurrentVersion) return m;
             }
         }
-        catch (Exception ex) { _ = ex; }
+        catch (Exception) { }
         return await LoadServerManifest(options.CurrentVersion, cancel);
     }
 
