@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
@@ -35,10 +36,7 @@ public sealed class LauncherUpdater
 		public Func<long> BytesPerSecondLimit;
 		public Func<string, bool> VerifyBundle;
 		public bool DeferDownloadUntilConfirmed;
-		public Func<DateTime> Now = () =>
-		{
-			return DateTime.UtcNow;
-		};
+		public Func<DateTime> Now = () => DateTime.UtcNow;
 		public TimeSpan FirstCheckDelay = TimeSpan.FromSeconds(10);
 		public TimeSpan CheckInterval = TimeSpan.FromHours(4);
 		public TimeSpan RetryDelay = TimeSpan.FromMinutes(30);
@@ -53,9 +51,9 @@ public sealed class LauncherUpdater
 
 	private readonly Options o;
 	private readonly SelfUpdatePaths paths;
-	private Talrarix.Launcher.Updater.UpdateEngine engine;
+	private UpdateEngine engine;
 	private readonly object sync = new object();
-	private System.Threading.CancellationTokenSource downloadCts;
+	private CancellationTokenSource downloadCts;
 
 	public SelfUpdateState State { get; private set; }
 
@@ -91,11 +89,11 @@ public sealed class LauncherUpdater
 		{
 			// Without the codesign tool, as off macOS, the bundle is accepted as it stands.
 			if (!File.Exists("/usr/bin/codesign")) { return true; }
-			using System.Diagnostics.Process Process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/codesign") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true, ArgumentList = { "--verify", "--deep", "--strict", bundle } });
-			if (Process == null) { return false; }
+			using Process process = Process.Start(new ProcessStartInfo("/usr/bin/codesign") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true, ArgumentList = { "--verify", "--deep", "--strict", bundle } });
+			if (process == null) { return false; }
 			// Stderr is drained so a full pipe cannot block the tool; the wait is capped at 120 s.
-			Process.StandardError.ReadToEnd();
-			return Process.WaitForExit(120000) && Process.ExitCode == 0;
+			process.StandardError.ReadToEnd();
+			return process.WaitForExit(120000) && process.ExitCode == 0;
 		}
 		catch (Exception) { return false; }
 	}
@@ -186,7 +184,7 @@ public sealed class LauncherUpdater
 	//  One step of the loop the host calls periodically: decides whether now
 	//  is the moment to look for something or to keep waiting.
 
-	public async Task TickAsync(CancellationToken cancel = default(CancellationToken))
+	public async Task TickAsync(CancellationToken cancel = default)
 	{
 		// Nothing happens before NextCheckUtc, which the constructor sets to start time plus
 		// FirstCheckDelay.
@@ -206,7 +204,7 @@ public sealed class LauncherUpdater
 	//  Looks for a newer build and stages it. Never applies: the swap is a
 	//  separate decision, taken when nothing is running.
 
-	public async Task CheckNowAsync(CancellationToken cancel = default(CancellationToken))
+	public async Task CheckNowAsync(CancellationToken cancel = default)
 	{
 		// The state test and the claim of Checking happen under one lock, so of two concurrent
 		// callers only one goes on. Changed is raised outside the lock.
@@ -334,7 +332,7 @@ public sealed class LauncherUpdater
 	//  and accepted. Staging and swapping are chained here; nothing is applied
 	//  while a game is busy or running.
 
-	public async Task<bool> ConfirmAndApplyAsync(int pid, CancellationToken cancel = default(CancellationToken))
+	public async Task<bool> ConfirmAndApplyAsync(int pid, CancellationToken cancel = default)
 	{
 		if (o.GameBusy() || o.GameRunning() || !o.Install.CanAutoUpdate) { return false; }
 
@@ -476,7 +474,7 @@ public sealed class LauncherUpdater
 	//  The engine for the launcher's own files, seeded from the existing
 	//  install directory where there is one.
 
-	private Talrarix.Launcher.Updater.UpdateEngine NewEngine()
+	private UpdateEngine NewEngine()
 	{
 		// Seeding from the current install applies only when the install is not Supported but its
 		// root exists, so unchanged files can be reused rather than downloaded again.
