@@ -108,8 +108,8 @@ public sealed class LauncherUpdater
 		get
 		{
 			// State is read once, so both comparisons see the same value.
-			SelfUpdateState StateCopy = State;
-			return (StateCopy == SelfUpdateState.UpdateAvailable || StateCopy == SelfUpdateState.Ready) && !o.GameBusy() && !o.GameRunning() && o.Install.CanAutoUpdate;
+			SelfUpdateState state = State;
+			return (state == SelfUpdateState.UpdateAvailable || state == SelfUpdateState.Ready) && !o.GameBusy() && !o.GameRunning() && o.Install.CanAutoUpdate;
 		}
 	}
 
@@ -128,11 +128,11 @@ public sealed class LauncherUpdater
 		if (AvailableNotes != null && AvailableNotes.Count > 0)
 		{
 			// A null language is treated as French; "pt-BR" is tried as "pt-br", then "pt".
-			string Wanted = (language ?? "fr").Trim().ToLowerInvariant();
-			string Base = Wanted.Length >= 2 ? Wanted.Substring(0, 2) : Wanted;
-			foreach (string Candidate in new string[] { Wanted, Base, "*", "fr", "en" })
+			string wanted = (language ?? "fr").Trim().ToLowerInvariant();
+			string baseCode = wanted.Length >= 2 ? wanted.Substring(0, 2) : wanted;
+			foreach (string candidate in new string[] { wanted, baseCode, "*", "fr", "en" })
 			{
-				if (AvailableNotes.TryGetValue(Candidate, out string Note) && !string.IsNullOrWhiteSpace(Note)) { return Note.Trim(); }
+				if (AvailableNotes.TryGetValue(candidate, out string note) && !string.IsNullOrWhiteSpace(note)) { return note.Trim(); }
 			}
 		}
 
@@ -158,11 +158,11 @@ public sealed class LauncherUpdater
 
 	public void Initialize()
 	{
-		if (LoadStaged() is StagedUpdate Staged)
+		if (LoadStaged() is StagedUpdate staged)
 		{
 			// Restoring Ready lets TryApplyAtStartup apply a build staged in the previous session.
-			ReadyVersion = AvailableVersion = Staged.Version;
-			AvailableNotes = Staged.Notes != null && Staged.Notes.Count > 0 ? new Dictionary<string, string>(Staged.Notes, StringComparer.OrdinalIgnoreCase) : null;
+			ReadyVersion = AvailableVersion = staged.Version;
+			AvailableNotes = staged.Notes != null && staged.Notes.Count > 0 ? new Dictionary<string, string>(staged.Notes, StringComparer.OrdinalIgnoreCase) : null;
 			Set(SelfUpdateState.Ready);
 		}
 	}
@@ -208,7 +208,7 @@ public sealed class LauncherUpdater
 	{
 		// The state test and the claim of Checking happen under one lock, so of two concurrent
 		// callers only one goes on. Changed is raised outside the lock.
-		SelfUpdateState Previous;
+		SelfUpdateState previous;
 		lock (sync)
 		{
 			switch (State)
@@ -237,21 +237,21 @@ public sealed class LauncherUpdater
 				return;
 			}
 
-			// Previous is restored on cancellation, so a check started from Ready or UpdateAvailable
-			// returns there instead of Idle.
-			Previous = State;
+			// The previous state is restored on cancellation, so a check started from Ready or
+			// UpdateAvailable returns there instead of Idle.
+			previous = State;
 			State = SelfUpdateState.Checking;
 		}
 		Changed?.Invoke();
 		try
 		{
 			engine = NewEngine();
-			bool Found = await engine.CheckAsync(cancel);
-			string Target = engine.State.TargetVersion;
+			bool found = await engine.CheckAsync(cancel);
+			string target = engine.State.TargetVersion;
 			LastError = null;
 
 			// A feed version equal to or older than the running one counts as nothing found.
-			if (!Found || !VersionCompare.IsNewer(Target, o.CurrentVersion))
+			if (!found || !VersionCompare.IsNewer(target, o.CurrentVersion))
 			{
 				AvailableVersion = null;
 				engine = null;
@@ -262,10 +262,10 @@ public sealed class LauncherUpdater
 
 			//  A version that already failed to apply is not offered again:
 			//  starting it over would loop forever.
-			FailedRecord Failed = SelfUpdatePaths.Read<FailedRecord>(paths.Failed);
-			if (Failed != null && Failed.Version == Target)
+			FailedRecord failed = SelfUpdatePaths.Read<FailedRecord>(paths.Failed);
+			if (failed != null && failed.Version == target)
 			{
-				Log.Info($"self-update: {Target} failed on this machine before ({Failed.Reason}): not tried again");
+				Log.Info($"self-update: {target} failed on this machine before ({failed.Reason}): not tried again");
 				engine = null;
 				NextCheckUtc = o.Now() + o.CheckInterval;
 				Set(SelfUpdateState.Idle);
@@ -273,20 +273,20 @@ public sealed class LauncherUpdater
 			}
 
 			//  A newer build than the one that failed: the record is out of date.
-			if (Failed != null)
+			if (failed != null)
 			{
 				// Deletion is best effort; a leftover record names an older version and no longer
 				// matches.
 				try { File.Delete(paths.Failed); } catch (Exception) { }
 			}
 
-			AvailableVersion = Target;
+			AvailableVersion = target;
 			AvailableNotes = engine.State.TargetNotes.Count > 0 ? new Dictionary<string, string>(engine.State.TargetNotes, StringComparer.OrdinalIgnoreCase) : null;
 
 			if (!o.Install.CanAutoUpdate)
 			{
 				//  Never touch files of an install that cannot replace itself.
-				Log.Info($"self-update: {Target} is available, this install cannot replace itself ({o.Install.UnsupportedReason})");
+				Log.Info($"self-update: {target} is available, this install cannot replace itself ({o.Install.UnsupportedReason})");
 				NextCheckUtc = o.Now() + o.CheckInterval;
 				Set(SelfUpdateState.Unavailable);
 				return;
@@ -298,17 +298,17 @@ public sealed class LauncherUpdater
 				//  before consent.
 
 				NextCheckUtc = o.Now() + o.CheckInterval;
-				Log.Info("self-update: " + Target + " is available, awaiting user confirmation in popup");
+				Log.Info("self-update: " + target + " is available, awaiting user confirmation in popup");
 				Set(SelfUpdateState.UpdateAvailable);
 				return;
 			}
 
-			await StageAsync(engine, Target, cancel);
+			await StageAsync(engine, target, cancel);
 		}
 		catch (OperationCanceledException) when (cancel.IsCancellationRequested)
 		{
 			engine = null;
-			Set(Previous == SelfUpdateState.Checking ? SelfUpdateState.Idle : Previous);
+			Set(previous == SelfUpdateState.Checking ? SelfUpdateState.Idle : previous);
 		}
 		catch (Exception e)
 		{
@@ -344,17 +344,17 @@ public sealed class LauncherUpdater
 		LastError = null;
 		try
 		{
-			UpdateEngine Working = engine;
-			string Target = AvailableVersion;
+			UpdateEngine working = engine;
+			string target = AvailableVersion;
 
 			// The engine from the last check is reused when present; otherwise, after a restart or
 			// an error, the feed is checked again first.
-			if (Working == null || string.IsNullOrEmpty(Target))
+			if (working == null || string.IsNullOrEmpty(target))
 			{
-				Working = engine = NewEngine();
-				bool Found = await Working.CheckAsync(cancel);
-				Target = Working.State.TargetVersion;
-				if (!Found || !VersionCompare.IsNewer(Target, o.CurrentVersion))
+				working = engine = NewEngine();
+				bool found = await working.CheckAsync(cancel);
+				target = working.State.TargetVersion;
+				if (!found || !VersionCompare.IsNewer(target, o.CurrentVersion))
 				{
 					AvailableVersion = null;
 					engine = null;
@@ -362,11 +362,11 @@ public sealed class LauncherUpdater
 					return false;
 				}
 
-				AvailableVersion = Target;
-				if (Working.State.TargetNotes.Count > 0) { AvailableNotes = new Dictionary<string, string>(Working.State.TargetNotes, StringComparer.OrdinalIgnoreCase); }
+				AvailableVersion = target;
+				if (working.State.TargetNotes.Count > 0) { AvailableNotes = new Dictionary<string, string>(working.State.TargetNotes, StringComparer.OrdinalIgnoreCase); }
 			}
 
-			await StageAsync(Working, Target, cancel);
+			await StageAsync(working, target, cancel);
 			return TryApply(pid);
 		}
 		catch (OperationCanceledException) when (cancel.IsCancellationRequested)
@@ -400,21 +400,21 @@ public sealed class LauncherUpdater
 		CancellationTokenSource done = new CancellationTokenSource();
 		Task watcher = Task.Run(async () =>
 		{
-			bool Paused = false;
-			long LastBytes = -1L;
-			UpdateEngine.Stage LastStage = e.State.Stage;
+			bool paused = false;
+			long lastBytes = -1L;
+			UpdateEngine.Stage lastStage = e.State.Stage;
 			while (!done.IsCancellationRequested)
 			{
-				bool Busy = o.GameBusy();
-				if (Busy && !Paused) { e.Pause(); Paused = true; }
-				else if (!Busy && Paused) { e.Resume(); Paused = false; }
+				bool busy = o.GameBusy();
+				if (busy && !paused) { e.Pause(); paused = true; }
+				else if (!busy && paused) { e.Resume(); paused = false; }
 
-				long Bytes = e.State.Downloaded;
-				UpdateEngine.Stage Stage = e.State.Stage;
-				if (Bytes != LastBytes || Stage != LastStage)
+				long bytes = e.State.Downloaded;
+				UpdateEngine.Stage stage = e.State.Stage;
+				if (bytes != lastBytes || stage != lastStage)
 				{
-					LastBytes = Bytes;
-					LastStage = Stage;
+					lastBytes = bytes;
+					lastStage = stage;
 					ProgressChanged?.Invoke();
 				}
 
@@ -426,7 +426,7 @@ public sealed class LauncherUpdater
 
 			// A download that ends while paused is resumed here, so the engine is never left
 			// paused after staging.
-			if (Paused) { e.Resume(); }
+			if (paused) { e.Resume(); }
 		});
 
 		// The engine runs on a pool thread under the linked token; the finally always stops the
@@ -441,12 +441,12 @@ public sealed class LauncherUpdater
 			downloadCts.Dispose();
 		}
 
-		string StagedPath = e.StagedInstallPath;
-		if (!Directory.Exists(StagedPath)) { throw new InvalidDataException("self_update_stage_missing"); }
+		string stagedPath = e.StagedInstallPath;
+		if (!Directory.Exists(stagedPath)) { throw new InvalidDataException("self_update_stage_missing"); }
 
 		//  The host may verify the staged bundle further, such as its code
 		//  signature on macOS.
-		if (o.VerifyBundle != null && !o.VerifyBundle(StagedPath)) { throw new InvalidDataException("self_update_bundle_signature_invalid"); }
+		if (o.VerifyBundle != null && !o.VerifyBundle(stagedPath)) { throw new InvalidDataException("self_update_bundle_signature_invalid"); }
 
 		// The record is written only after the directory exists and passes verification, so a
 		// crash partway through leaves nothing marked Ready.
@@ -455,7 +455,7 @@ public sealed class LauncherUpdater
 			Version = version,
 			FromVersion = o.CurrentVersion,
 			ChannelPlatform = o.Install.ChannelPlatform,
-			StagedPath = StagedPath,
+			StagedPath = stagedPath,
 			StagingRoot = e.StagingFolder,
 			PendingManifest = e.PendingManifestPath,
 			InstalledManifest = e.InstalledManifestPath,
@@ -478,7 +478,7 @@ public sealed class LauncherUpdater
 	{
 		// Seeding from the current install applies only when the install is not Supported but its
 		// root exists, so unchanged files can be reused rather than downloaded again.
-		bool Seed = !o.Install.Supported && o.Install.InstallRoot != null && Directory.Exists(o.Install.InstallRoot);
+		bool seed = !o.Install.Supported && o.Install.InstallRoot != null && Directory.Exists(o.Install.InstallRoot);
 
 		return new UpdateEngine(
 				new UpdateEngine.Options
@@ -491,8 +491,8 @@ public sealed class LauncherUpdater
 					InstallRoot = o.Install.EffectiveInstallRoot ?? "",
 					StateFolder = o.StateFolder,
 					StagingRoot = o.Install.EffectiveInstallRoot != null ? o.Install.EffectiveStagingRoot : null,
-					SeedRoot = Seed ? o.Install.InstallRoot : null,
-					SeedVersion = Seed ? o.CurrentVersion : null,
+					SeedRoot = seed ? o.Install.InstallRoot : null,
+					SeedVersion = seed ? o.CurrentVersion : null,
 					PublicKeyModulusBase64 = o.ModulusBase64,
 					TrustedKeysModulusBase64 = o.TrustedKeysModulusBase64 ?? (o.ModulusBase64 == "2QkylcXsFwvnzYfivKjmZ1BxdkwHkIK12RYuJZtImSTCBVEz+fTQZLTpCCkAx6MOnm7S434u/1V0Tn0U9DQQWXDXAI0WYV+iMw6g3SHnefO0hvGGl4q2OdIG0ut3FUxUtz5WXByGYE7v5aTe6kmRSJeOurZ6b5uC6Q23rDuASscNe0dleQntQSC+2HgLKdFTodzRBjyhQ+wwRXRLzUDi/6Nr4xqlcSCrRpOxTS6Q1AelQJXtdNubWBUe8orxUPeFsQzHM87aXtxJe9y5IVWPvtYNXOp6b2bXmfkyR+3P+gVBgZ+0erw98NBSJqEkc0w70HNj9rOGUGZlWUHRcnwcsw==" ? UpdaterKeys.TrustedModuliBase64 : new[] { o.ModulusBase64 }),//  Custom keys bypass the pinned set.
 					Handler = o.Handler,
@@ -513,24 +513,24 @@ public sealed class LauncherUpdater
 
 	public StagedUpdate LoadStaged()
 	{
-		StagedUpdate Staged = SelfUpdatePaths.Read<StagedUpdate>(paths.Staged);
-		if (Staged == null) { return null; }
+		StagedUpdate staged = SelfUpdatePaths.Read<StagedUpdate>(paths.Staged);
+		if (staged == null) { return null; }
 
-		SwapRecord Swap = SelfUpdatePaths.Read<SwapRecord>(paths.Swap);
+		SwapRecord swap = SelfUpdatePaths.Read<SwapRecord>(paths.Swap);
 		// After a completed swap the running version equals the staged one; the stale record is
 		// dropped without deleting anything.
-		if (Swap != null && Swap.To == o.CurrentVersion && Staged.Version == o.CurrentVersion) { return null; }   //  The swap already ran.
+		if (swap != null && swap.To == o.CurrentVersion && staged.Version == o.CurrentVersion) { return null; }   //  The swap already ran.
 
-		FailedRecord Failed = SelfUpdatePaths.Read<FailedRecord>(paths.Failed);
+		FailedRecord failed = SelfUpdatePaths.Read<FailedRecord>(paths.Failed);
 
-		bool Usable = VersionCompare.IsNewer(Staged.Version, o.CurrentVersion)
-					  && Staged.ChannelPlatform == o.Install.ChannelPlatform
-					  && Directory.Exists(Staged.StagedPath)
-					  && (Failed == null || Failed.Version != Staged.Version);
+		bool usable = VersionCompare.IsNewer(staged.Version, o.CurrentVersion)
+					  && staged.ChannelPlatform == o.Install.ChannelPlatform
+					  && Directory.Exists(staged.StagedPath)
+					  && (failed == null || failed.Version != staged.Version);
 
-		if (Usable) { return Staged; }
+		if (usable) { return staged; }
 
-		Discard(Staged);
+		Discard(staged);
 		return null;
 	}
 
@@ -566,24 +566,24 @@ public sealed class LauncherUpdater
 	{
 		if (State != SelfUpdateState.Ready || o.GameBusy() || o.GameRunning() || !o.Install.CanAutoUpdate) { return false; }
 
-		StagedUpdate Staged = LoadStaged();
-		if (Staged == null) { return false; }
+		StagedUpdate staged = LoadStaged();
+		if (staged == null) { return false; }
 
 		try
 		{
-			string Flag = paths.HealthFlag(Staged.Version);
-			ApplyPlan Plan = new ApplyPlan
+			string flag = paths.HealthFlag(staged.Version);
+			ApplyPlan plan = new ApplyPlan
 			{
 				Platform = o.Install.Platform,
 				Pid = pid,
 				InstallRoot = o.Install.EffectiveInstallRoot,
-				StagedPath = Staged.StagedPath,
-				StagingRoot = Staged.StagingRoot,
-				PendingManifest = Staged.PendingManifest,
-				InstalledManifest = Staged.InstalledManifest,
+				StagedPath = staged.StagedPath,
+				StagingRoot = staged.StagingRoot,
+				PendingManifest = staged.PendingManifest,
+				InstalledManifest = staged.InstalledManifest,
 				FromVersion = o.CurrentVersion,
-				ToVersion = Staged.Version,
-				Flag = Flag,
+				ToVersion = staged.Version,
+				Flag = flag,
 				SwapFile = paths.Swap,
 				StagedFile = paths.Staged,
 				FailedFile = paths.Failed,
@@ -597,25 +597,25 @@ public sealed class LauncherUpdater
 			Directory.CreateDirectory(paths.Folder);
 			// An old flag for this version would make the helper count the new build as healthy
 			// before it ran.
-			try { File.Delete(Flag); } catch (Exception) { }
+			try { File.Delete(flag); } catch (Exception) { }
 
 			//  The record is written before the helper exists: a helper killed
 			//  before moving anything leaves a staged build to retry, while a
 			//  record with no staged build is ignored on the next start.
-			SelfUpdatePaths.Write(paths.Swap, new SwapRecord { From = o.CurrentVersion, To = Staged.Version, Flag = Flag, StartedUtc = o.Now() });
+			SelfUpdatePaths.Write(paths.Swap, new SwapRecord { From = o.CurrentVersion, To = staged.Version, Flag = flag, StartedUtc = o.Now() });
 
-			string Script = paths.Script(o.Install.Platform);
-			File.WriteAllText(Script, o.Install.Platform == "windows" ? SelfUpdateScripts.Windows(Plan) : SelfUpdateScripts.Mac(Plan));
+			string script = paths.Script(o.Install.Platform);
+			File.WriteAllText(script, o.Install.Platform == "windows" ? SelfUpdateScripts.Windows(plan) : SelfUpdateScripts.Mac(plan));
 
 			// A Spawn supplied by the host replaces the platform launcher. On failure the swap
 			// record is removed so the next start does not expect a health flag.
-			if (!(o.Spawn != null ? o.Spawn(o.Install.Platform, Script) : SelfUpdateScripts.Spawn(o.Install.Platform, Script)))
+			if (!(o.Spawn != null ? o.Spawn(o.Install.Platform, script) : SelfUpdateScripts.Spawn(o.Install.Platform, script)))
 			{
 				try { File.Delete(paths.Swap); } catch (Exception) { }
 				return false;
 			}
 
-			Log.Info($"self-update: handing over to the helper ({o.CurrentVersion} -> {Staged.Version})");
+			Log.Info($"self-update: handing over to the helper ({o.CurrentVersion} -> {staged.Version})");
 			// Applying blocks further checks in TickAsync and CheckNowAsync until the process
 			// exits.
 			Set(SelfUpdateState.Applying);
@@ -641,16 +641,16 @@ public sealed class LauncherUpdater
 	{
 		try
 		{
-			SwapRecord Swap = SelfUpdatePaths.Read<SwapRecord>(paths.Swap);
+			SwapRecord swap = SelfUpdatePaths.Read<SwapRecord>(paths.Swap);
 			//  The flag is named after the version: a leftover from an earlier
 			//  attempt under another name is never counted as this one.
-			if (Swap == null || Swap.To != o.CurrentVersion || Swap.Flag.Length == 0)
+			if (swap == null || swap.To != o.CurrentVersion || swap.Flag.Length == 0)
 			{
 				return false;
 			}
 
-			Directory.CreateDirectory(Path.GetDirectoryName(Swap.Flag));
-			File.WriteAllText(Swap.Flag, o.Now().ToString("O"));
+			Directory.CreateDirectory(Path.GetDirectoryName(swap.Flag));
+			File.WriteAllText(swap.Flag, o.Now().ToString("O"));
 			Log.Info("self-update: " + o.CurrentVersion + " reported healthy");
 			return true;
 		}
@@ -665,9 +665,9 @@ public sealed class LauncherUpdater
 	{
 		get
 		{
-			SwapRecord Swap = SelfUpdatePaths.Read<SwapRecord>(paths.Swap);
+			SwapRecord swap = SelfUpdatePaths.Read<SwapRecord>(paths.Swap);
 			// True while this build was swapped in and the helper is still waiting for its flag.
-			return Swap != null && Swap.To == o.CurrentVersion && !File.Exists(Swap.Flag);
+			return swap != null && swap.To == o.CurrentVersion && !File.Exists(swap.Flag);
 		}
 	}
 

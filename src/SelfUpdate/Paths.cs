@@ -111,10 +111,10 @@ public sealed class SelfUpdatePaths
 		Directory.CreateDirectory(Path.GetDirectoryName(path));
 
 		//  Write-and-rename: a half-written record is never left in place.
-		string TempPath = path + ".tmp";
-		File.WriteAllText(TempPath, Newtonsoft.Json.JsonConvert.SerializeObject(value, Newtonsoft.Json.Formatting.Indented));
+		string tempPath = path + ".tmp";
+		File.WriteAllText(tempPath, Newtonsoft.Json.JsonConvert.SerializeObject(value, Newtonsoft.Json.Formatting.Indented));
 		// Overwrite is on so an existing record is replaced in one move.
-		File.Move(TempPath, path, true);
+		File.Move(tempPath, path, true);
 	}
 }
 
