@@ -19,7 +19,7 @@ public sealed class AesFileTokenStore : MarkerTokenStore
     /// to another machine or user fails the MAC check and is cleared; alone it reads only a session
     /// saved before the secret existed.
     /// </summary>
-    private static byte[] Key()
+    private static byte[] Seed()
     {
         var seed = "ValreTor.Launcher|" + Environment.MachineName + "|" + Environment.UserName + "|" +
                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -38,7 +38,7 @@ public sealed class AesFileTokenStore : MarkerTokenStore
             Restrict(SecretPath);
         }
         var secret = File.ReadAllBytes(SecretPath);
-        var salt = Key();
+        var salt = Seed();
         return (HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt, "aes"u8.ToArray()),
                 HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt, "mac"u8.ToArray()));
     }
@@ -83,7 +83,7 @@ public sealed class AesFileTokenStore : MarkerTokenStore
             var mac = blob[^32..];
             // A session saved under the seed alone is read once and saved again under the secret.
             var legacy = !CryptographicOperations.FixedTimeEquals(mac, HMACSHA256.HashData(key.Mac, ivEnc));
-            if (legacy) key = (Key(), Key());
+            if (legacy) key = (Seed(), Seed());
             // The MAC is verified in fixed time before decrypting, and a mismatch deletes the
             // file.
             if (!CryptographicOperations.FixedTimeEquals(mac, HMACSHA256.HashData(key.Mac, ivEnc)))

@@ -12,8 +12,8 @@ public static class VersionCompare
     {
         // Build metadata after '+' is dropped and a missing or non-numeric core part counts as 0,
         // so "v2.1" equals "2.1.0+build7".
-        var (pa, pre) = Split(a);
-        var (pb, qre) = Split(b);
+        var (pa, preA) = Split(a);
+        var (pb, preB) = Split(b);
         int n = Math.Max(pa.Length, pb.Length);
         for (int i = 0; i < n; i++)
         {
@@ -22,18 +22,18 @@ public static class VersionCompare
             if (x != y) return x > y ? 1 : -1;
         }
         // Equal core: a release outranks its own prerelease, per semver.
-        if (pre.Length == 0 && qre.Length == 0) return 0;
-        if (pre.Length == 0) return 1;
-        if (qre.Length == 0) return -1;
-        int m = Math.Max(pre.Length, qre.Length);
+        if (preA.Length == 0 && preB.Length == 0) return 0;
+        if (preA.Length == 0) return 1;
+        if (preB.Length == 0) return -1;
+        int m = Math.Max(preA.Length, preB.Length);
         for (int i = 0; i < m; i++)
         {
-            if (i >= pre.Length) return -1;   // fewer identifiers means lower
-            if (i >= qre.Length) return 1;
+            if (i >= preA.Length) return -1;   // fewer identifiers means lower
+            if (i >= preB.Length) return 1;
             // A numeric identifier ranks below an alphanumeric one; two numeric ones compare by
             // value, so "rc.10" is newer than "rc.9".
-            bool an = long.TryParse(pre[i], out long x), bn = long.TryParse(qre[i], out long y);
-            int c = an && bn ? x.CompareTo(y) : an ? -1 : bn ? 1 : string.CompareOrdinal(pre[i], qre[i]);
+            bool an = long.TryParse(preA[i], out long x), bn = long.TryParse(preB[i], out long y);
+            int c = an && bn ? x.CompareTo(y) : an ? -1 : bn ? 1 : string.CompareOrdinal(preA[i], preB[i]);
             if (c != 0) return c > 0 ? 1 : -1;
         }
         return 0;
