@@ -15,8 +15,7 @@ public static class SelfUpdateScripts
     public static string Mac(ApplyPlan p)
     {
         string launch = p.LaunchCommand ?? ("/usr/bin/open \"$APP\"" + (p.LaunchArgs.Length > 0 ? " --args " + string.Join(' ', p.LaunchArgs.Select(Q)) : ""));
-        var s = new System.Text.StringBuilder();
-        s.Append($$"""
+        return $$"""
 #!/bin/sh
 # TALRARIX GAMES launcher self-update: swap after quit, health check, rollback. Generated, do not edit.
 PID={{p.Pid}}
@@ -91,8 +90,7 @@ rm -rf "$FAILED_APP" "$STAGING"; rm -f "$SWAP" "$STAGED" "$PENDING"
 if [ "$HAD_OLD" = 1 ]; then launch; fi
 exit 1
 
-""");
-        return s.ToString();
+""";
     }
 
     static string Cmd(string s) => s.Replace("%", "%%");
@@ -101,8 +99,7 @@ exit 1
     {
         string args = string.Join(' ', p.LaunchArgs.Select(a => "\"" + Cmd(a) + "\""));
         string launch = ("start \"\" \"%APP%\\" + p.ExecutableName + "\" " + args).TrimEnd();
-        var s = new System.Text.StringBuilder();
-        s.Append($$"""
+        return $$"""
 @echo off
 rem TALRARIX GAMES launcher self-update: swap after quit, health check, rollback. Generated, do not edit.
 setlocal EnableExtensions EnableDelayedExpansion
@@ -195,8 +192,7 @@ exit /b 0
 echo {"version":"%TO%","reason":"%~1","utc":"%DATE% %TIME%"}>"%FAILEDFILE%"
 exit /b 0
 
-""");
-        return s.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n");
+""".Replace("\r\n", "\n").Replace("\n", "\r\n");
     }
 
     /// <summary>
@@ -216,7 +212,7 @@ exit /b 0
             using var p = Process.Start(psi);
             return p is not null;
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Log.Warn("self-update: helper did not start: " + e.GetType().Name);
             return false;

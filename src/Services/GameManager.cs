@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Talrarix.Launcher.Updater;
@@ -270,12 +271,12 @@ public sealed class GameManager
           var plist = Path.Combine(path, "Contents", "Info.plist");
           if (!File.Exists(plist)) return null;
           var text = File.ReadAllText(plist);
-          var m = System.Text.RegularExpressions.Regex.Match(
+          var m = Regex.Match(
               text, @"<key>CFBundleShortVersionString</key>\s*<string>([^<]+)</string>");
           // The short version string is preferred. The plain bundle version comes next, and plutil
           // is the last resort for plists the regex cannot read.
           if (m.Success) return m.Groups[1].Value.Trim();
-          m = System.Text.RegularExpressions.Regex.Match(
+          m = Regex.Match(
               text, @"<key>CFBundleVersion</key>\s*<string>([^<]+)</string>");
           if (m.Success) return m.Groups[1].Value.Trim();
           return PlutilRead(plist);

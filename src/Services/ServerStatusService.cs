@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Talrarix.Launcher.Auth;
 
 namespace Talrarix.Launcher.Services;
@@ -61,7 +62,7 @@ public sealed class ServerStatusService
     {
         try
         {
-            var root = Newtonsoft.Json.Linq.JObject.Parse(json);
+            var root = JObject.Parse(json);
             string overall = ((string?)root["status"] ?? "").Trim().ToLowerInvariant();
             bool inMaintenance = overall == "maintenance"
                                 || ((bool?)root["in_maintenance"]).GetValueOrDefault()
@@ -69,8 +70,8 @@ public sealed class ServerStatusService
             string? msg = (string?)root["maintenance_message"] ?? (string?)root["message"];
 
             // Backend may use `components` or `services`.
-            var components = root["components"] as Newtonsoft.Json.Linq.JObject;
-            var services = root["services"] as Newtonsoft.Json.Linq.JObject;
+            var components = root["components"] as JObject;
+            var services = root["services"] as JObject;
             // When there is neither a components object nor a services object, component names are
             // looked up on the root object itself.
             var comp = components ?? services ?? root;
@@ -82,15 +83,15 @@ public sealed class ServerStatusService
             {
                 var v = comp[name];
                 if (v == null) return true;
-                if (v.Type == Newtonsoft.Json.Linq.JTokenType.Boolean)
+                if (v.Type == JTokenType.Boolean)
                     return (bool)v;
-                if (v.Type == Newtonsoft.Json.Linq.JTokenType.String)
+                if (v.Type == JTokenType.String)
                 {
                     string s = ((string)v!).Trim().ToLowerInvariant();
                     if (s == "maintenance") inMaintenance = true;
                     return s == "operational" || s == "online" || s == "ok";
                 }
-                if (v is Newtonsoft.Json.Linq.JObject o)
+                if (v is JObject o)
                 {
                     string s = ((string?)o["status"] ?? "").Trim().ToLowerInvariant();
                     if (s == "maintenance") inMaintenance = true;
@@ -103,7 +104,7 @@ public sealed class ServerStatusService
             // maintenance. Its message is used only when no top-level message was given.
             if (components != null)
             {
-                var mw = components["maintenance"] as Newtonsoft.Json.Linq.JObject;
+                var mw = components["maintenance"] as JObject;
                 if (mw != null)
                 {
                     string mwStatus = ((string?)mw["status"] ?? "").Trim().ToLowerInvariant();
