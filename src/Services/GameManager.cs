@@ -78,8 +78,7 @@ public sealed class GameManager
     /// <summary>Per-language release notes for the update just checked (null
     /// when the check found none). Lookup falls back to the requested
     /// language, then English, then French, then the first available.</summary>
-    public Dictionary<string, string>? TargetNotes {
-      get; private set; }
+    public Dictionary<string, string>? TargetNotes { get; private set; }
 
     public string? LocalizedTargetNotes(string lang)
     {
@@ -656,7 +655,10 @@ public sealed class GameManager
     /// `open -a` on the installed bundle raises the running instance;
     /// elsewhere this reports whether a game process exists to raise. Open
     /// uses the result to decide between raising the game and launching it.</summary>
-    public bool BringToFront() { if (BringToFrontOverride != null) { BringToFrontOverride(); return true; } try
+    public bool BringToFront()
+    {
+        if (BringToFrontOverride != null) { BringToFrontOverride(); return true; }
+        try
         {
           // On Mac, this returns true whenever the bundle folder exists, whether or not the game
           // is running.
