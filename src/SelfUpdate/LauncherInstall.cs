@@ -63,7 +63,7 @@ public sealed class LauncherInstall
         Func<string, bool>? writable = null)
     {
         processPath ??= Environment.ProcessPath ?? "";
-        os ??= AppPaths.IsWindows ? "windows" : "mac";
+        os ??= AppPaths.PlatformId;
         arch ??= RuntimeInformation.ProcessArchitecture;
         writable ??= IsWritable;
 
