@@ -388,7 +388,7 @@ public sealed class GameManager
     {
       try
       {
-       var full = Path.GetFullPath(path);
+        var full = Path.GetFullPath(path);
         // The target folder usually does not exist yet, so the walk climbs to the nearest existing
         // ancestor to find its volume. A missing root breaks the loop, and the resulting error
         // becomes -1.
